@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class RuleTests
@@ -30,6 +31,21 @@ public class RuleTests
             Assert.Equal("安装资源缺失：AtlasIP.Missing.exe", error.Message);
             Assert.False(File.Exists(target + ".atlas-new"));
             Assert.Equal("old", File.ReadAllText(target));
+        }
+    }
+
+    [Fact]
+    public void SetupWindowStaysOpenUntilTheInstallEnds()
+    {
+        using (SetupForm setup = new SetupForm())
+        {
+            IntPtr handle = setup.Handle;
+            // The title bar's close while the install runs, when the Close button is still disabled.
+            setup.Close();
+            Assert.False(setup.IsDisposed, "the window closed while the install runs");
+            ((Button)setup.GetType().GetField("close", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(setup)).Enabled = true;
+            setup.Close();
+            Assert.True(setup.IsDisposed, "the window stayed open after the install ended");
         }
     }
 
