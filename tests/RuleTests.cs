@@ -39,11 +39,11 @@ public class RuleTests
     {
         using (SetupForm setup = new SetupForm())
         {
+            // With its handle made, the title bar's close while the install runs and Close is disabled.
             IntPtr handle = setup.Handle;
-            // The title bar's close while the install runs, when the Close button is still disabled.
             setup.Close();
             Assert.False(setup.IsDisposed, "the window closed while the install runs");
-            ((Button)setup.GetType().GetField("close", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(setup)).Enabled = true;
+            SetField(setup, "close", new Button { Enabled = true });
             setup.Close();
             Assert.True(setup.IsDisposed, "the window stayed open after the install ended");
         }

@@ -23,7 +23,8 @@ public sealed class SetupForm:Form{
   progress=new ProgressBar{Location=new Point(40,155),Size=new Size(425,18),Style=ProgressBarStyle.Marquee,MarqueeAnimationSpeed=25};Controls.Add(progress);
   close=new Button{Text="关闭",Location=new Point(350,205),Size=new Size(115,38),Enabled=false};close.Click+=delegate{Close();};Controls.Add(close);
   // Installation runs on a pool thread once the window is visible, so the UI keeps animating; UI
-  // updates must go through Set, Done or Fail, and the window won't close until Done or Fail enables Close.
+  // updates must go through Set, Done or Fail, and the window won't close until Done or Fail
+  // enables Close.
   FormClosing+=delegate(object sender,FormClosingEventArgs e){if(!close.Enabled)e.Cancel=true;};
   Shown+=delegate{ThreadPool.QueueUserWorkItem(delegate{Install();});};
  }
