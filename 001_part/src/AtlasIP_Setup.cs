@@ -93,7 +93,7 @@ public sealed class SetupForm:Form{
      if(File.Exists(target))File.Delete(target);
      File.Move(pending,target);
      return;
-    }catch(Exception ex){last=ex;System.Threading.Thread.Sleep(250);}
+    }catch(Exception ex){last=ex;Thread.Sleep(250);}
    }
    throw new Exception("无法更新文件 "+Path.GetFileName(target)+"，请关闭旧版后重试。",last);
   }finally{try{if(File.Exists(pending))File.Delete(pending);}catch{}}
@@ -105,15 +105,15 @@ public sealed class SetupForm:Form{
     RunSc("stop AtlasIPWatchdog",true);
     RunSc("delete AtlasIPWatchdog",true);
     RunSc("stop AtlasIPAccelerator",true);
-    System.Threading.Thread.Sleep(1200);
+    Thread.Sleep(1200);
     KillKnownAccelerator();
     KillOldAtlasProcesses();
     RemoveAtlasTunnels();
     RunSc("delete AtlasIPAccelerator",true);
     try{
      string runDir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AtlasIP");
-     string pid=Path.Combine(runDir,"accelerator.pid");
-     if(File.Exists(pid))File.Delete(pid);
+     string pidFile=Path.Combine(runDir,"accelerator.pid");
+     if(File.Exists(pidFile))File.Delete(pidFile);
      string log=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"AtlasIP","sing-box.log");
      if(File.Exists(log))File.Delete(log);
     }catch{}
@@ -143,10 +143,9 @@ public sealed class SetupForm:Form{
     Extract("AtlasIP.Watchdog.exe",watchdog);
     RunSc("stop AtlasIPWatchdog",true);
     RunSc("delete AtlasIPWatchdog",true);
-    string serviceBinary=Path.Combine(installDir,"AtlasIPWatchdog.exe");
     // This call passes ignore=false, so a failed service registration stops the install, while
     // description and failure settings are best-effort.
-    RunSc("create AtlasIPWatchdog binPath= \""+serviceBinary+"\" start= auto DisplayName= \"Atlas IP Network Recovery\"",false);
+    RunSc("create AtlasIPWatchdog binPath= \""+watchdog+"\" start= auto DisplayName= \"Atlas IP Network Recovery\"",false);
     RunSc("description AtlasIPWatchdog \"Cleans Atlas IP tunnels after an unexpected client shutdown\"",true);
     // The failure counter resets after 60 s, and the service is restarted 3 s after each crash.
     RunSc("failure AtlasIPWatchdog reset= 60 actions= restart/3000",true);
@@ -161,14 +160,14 @@ public sealed class SetupForm:Form{
  }
  void RemoveAtlasTunnels(){
   try{
-   string wg=FindWireGuard();
+   string wireguard=FindWireGuard();
    foreach(ServiceController sc in ServiceController.GetServices()){
     using(sc){
     // Only tunnel services whose names carry the AtlasIP- prefix are removed; the tunnel name
     // passed to WireGuard is the service name without the "WireGuardTunnel$" part.
     if(!sc.ServiceName.StartsWith("WireGuardTunnel$AtlasIP-",StringComparison.OrdinalIgnoreCase))continue;
     string tunnel=sc.ServiceName.Substring("WireGuardTunnel$".Length);
-    RunTool(wg,"/uninstalltunnelservice \""+tunnel+"\"",true);
+    RunTool(wireguard,"/uninstalltunnelservice \""+tunnel+"\"",true);
     }
    }
   }catch{}
@@ -237,7 +236,7 @@ public sealed class SetupForm:Form{
      }
      // The files can appear shortly after msiexec returns, so readiness is polled for up to 10 s
      // (20 × 500 ms).
-     for(int i=0;i<20&&!WireGuardReady();i++)System.Threading.Thread.Sleep(500);
+     for(int i=0;i<20&&!WireGuardReady();i++)Thread.Sleep(500);
      if(!WireGuardReady())throw new Exception("UDP 兼容组件未正确安装，请重新运行安装程序");
     }finally{try{if(File.Exists(msi))File.Delete(msi);}catch{}}
  }
