@@ -17,7 +17,7 @@ public static class Program
             instanceMutex = new System.Threading.Mutex(true, "Global\\AtlasIP.Client.Singleton", out created);
             if (!created)
             {
-                System.Windows.MessageBox.Show("Atlas IP 已经在本机运行，请从系统托盘打开。", "Atlas IP", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                MessageBox.Show("Atlas IP 已经在本机运行，请从系统托盘打开。", "Atlas IP", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             // Must be set before any network call the window makes.
