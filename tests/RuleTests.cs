@@ -39,7 +39,8 @@ public class RuleTests
     {
         using (SetupForm setup = new SetupForm())
         {
-            // With its handle made, the title bar's close while the install runs and Close is disabled.
+            // Close acts as the title bar's close only once the handle exists; Close starts disabled,
+            // as while the install runs.
             IntPtr handle = setup.Handle;
             setup.Close();
             Assert.False(setup.IsDisposed, "the window closed while the install runs");
